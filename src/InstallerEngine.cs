@@ -118,8 +118,7 @@ namespace NorleNix.Setup {
             const uint UiUacOnly = 0x200;
             const uint LogMessages = 0x1 | 0x2 | 0x4 | 0x20 | 0x100 | 0x200 | 0x400 | 0x800 | 0x2000000;
             uint previousUi = Native.MsiSetInternalUI(UiModeNone | UiUacOnly, IntPtr.Zero);
-            uint present = LogMessages;
-            uint setup = Native.MsiSetExternalUIRecord(callback, present, IntPtr.Zero, out previousHandler);
+            uint setup = Native.MsiSetExternalUIRecord(callback, LogMessages, IntPtr.Zero, out previousHandler);
             if (setup != 0) { Native.MsiSetInternalUI(previousUi, IntPtr.Zero); return setup; }
             IntPtr ignoredHandler;
             try { return Native.MsiInstallProduct(package, properties); }
@@ -130,12 +129,12 @@ namespace NorleNix.Setup {
             }
         }
         private int OnMessage(IntPtr context, uint message, uint record) {
-            const uint IdCancel = 2;
-            const uint IdOk = 1;
+            const int IdCancel = 2;
+            const int IdOk = 1;
             try {
                 uint kind = message & 0xff000000;
-                if (kind == 0x05000000 || kind == 0x19000000) { FilesInUse = true; return (int)IdCancel; }
-                if (CancelRequested && (kind == 0xa000000 || kind == 0x9000000)) return (int)IdCancel;
+                if (kind == 0x05000000 || kind == 0x19000000) { FilesInUse = true; return IdCancel; }
+                if (CancelRequested && (kind == 0xa000000 || kind == 0x9000000)) return IdCancel;
                 if (kind == 0xa000000) {
                     int phase = Native.MsiRecordGetInteger(record, 1), value = Native.MsiRecordGetInteger(record, 2);
                     if (phase == 0) { total = Math.Max(0, value); backwards = Native.MsiRecordGetInteger(record, 3) == 1; position = backwards ? total : 0; actionTicks = false; }
@@ -144,8 +143,8 @@ namespace NorleNix.Setup {
                     else if (phase == 3) total += Math.Max(0, value);
                     EmitProgress();
                 } else if (kind == 0x9000000 && actionTicks) { position += backwards ? -step : step; EmitProgress(); }
-                return kind == 0x00000000 || kind == 0x01000000 ? (int)IdCancel : (int)IdOk;
-            } catch { return (int)IdCancel; }
+                return kind == 0x00000000 || kind == 0x01000000 ? IdCancel : IdOk;
+            } catch { return IdCancel; }
         }
         private void EmitProgress() {
             if (total > 0) Progress((int)Math.Max(0, Math.Min(99, 100 * position / total)));

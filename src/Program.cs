@@ -158,18 +158,16 @@ namespace NorleNix.Setup {
             engine.Phase=message=>Dispatch(()=>{ if(!cancelling)progressLabel.Text=message; });
             RestoreProgress();
             const uint cancelled=1602;
-            Func<uint> work;
             uint result=1603;
             try
             {
-                work=()=>
+                result=await Task.Run(()=>
                 {
                     string package=engine.ExtractPackage();
                     if(engine.CancelRequested)return cancelled;
                     engine.Phase(installed==null?"Установка…":"Обновление…");
                     return engine.Install(package,installDirectory,repair);
-                };
-                result=await Task.Run(work);
+                });
             }
             catch(OperationCanceledException){result=cancelled;}
             catch(InvalidDataException){result=1620;}
